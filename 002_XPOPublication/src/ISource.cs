@@ -1,0 +1,9 @@
+using DevExpress.Xpo;
+using DevExpress.Xpo.DB;
+
+
+namespace XPOPublication {
+	public interface ISource {
+		IDataStore GetDataStore();
+	}
+}
