@@ -200,7 +200,7 @@ namespace XPOPublication {
             if(!isPublished)
                 return;
 
-            RemotingServices.Unmarshal(objRef);
+            RemotingServices.Disconnect(marshalledObject);
             objRef=null;
             remotableClassCreation.FinalizeRemotableClass(marshalledObject);
             marshalledObject=null;

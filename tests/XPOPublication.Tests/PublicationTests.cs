@@ -58,5 +58,19 @@ namespace XPOPublication.Tests {
 			IDataStore source = XpoDefault.GetConnectionProvider("Channel" + port, AutoCreateOption.None);
 			Assert.Single(source.SelectData(new SelectStatement("Orders")).ResultSet[0]);
 		}
+
+		[Fact]
+		public void UnPublishWithdrawsAndPublishAgainWorks() {
+			int port = FreePort();
+			string uri = "tcp://localhost:" + port + "/Again";
+			PublicationManager manager = Load(Config("Target=\"" + uri + "\">", port, "Again"));
+			manager.Publish();
+			RoundTrip(uri, "Orders");
+			manager.UnPublish();
+			Assert.ThrowsAny<Exception>(() => RoundTrip(uri, "Orders"));
+			manager.Publish();
+			RoundTrip(uri, "Orders");
+			manager.UnPublish();
+		}
 	}
 }
