@@ -72,5 +72,37 @@ namespace XPOPublication.Tests {
 			RoundTrip(uri, "Orders");
 			manager.UnPublish();
 		}
+
+		[Fact]
+		public void BlockFormPublishesLikeAttributeForm() {
+			int port = FreePort();
+			PublicationManager manager = Load(string.Format(Root + "<Publication Name=\"Block\">"
+				+ "<Source><x:ConnectionStringSource><ConnectionString>Block</ConnectionString><AutoCreateOption>CreateSchema</AutoCreateOption></x:ConnectionStringSource></Source>"
+				+ "<Target><XPOPublication.RemotingTarget><ServiceName>Block</ServiceName><Channels><x:TCPTargetChannel><Port>{0}</Port></x:TCPTargetChannel></Channels>"
+				+ "<RemotableClassCreation><x:DefaultRemotableClassCreation /></RemotableClassCreation></XPOPublication.RemotingTarget></Target>"
+				+ "<Links><x:FileLoggerLink><ChainPosition>1</ChainPosition><FileName>{1}</FileName></x:FileLoggerLink></Links></Publication></XPOPublication>", port, Path.GetTempFileName()));
+			manager.Publish();
+			try {
+				RoundTrip("tcp://localhost:" + port + "/Block", "Orders");
+			} finally {
+				manager.UnPublish();
+			}
+		}
+
+		const string Tcp = " Target=\"tcp://localhost:1/X\"";
+		[Theory]
+		[InlineData(typeof(ConfigFileFormatException), "The root element of the config file must be 'XPOPublication'.", "<Publications />")]
+		[InlineData(typeof(ConfigFileFormatException), "The publication 'P' doesn't have either a SourceConnectionString attribute or a Source child block.", "<XPOPublication><Publication Name=\"P\"" + Tcp + " /></XPOPublication>")]
+		[InlineData(typeof(ConfigFileFormatException), "The publication 'P' doesn't have any content in its Source child block.", "<XPOPublication><Publication Name=\"P\"" + Tcp + "><Source /></Publication></XPOPublication>")]
+		[InlineData(typeof(ConfigFileFormatException), "The publication 'P' doesn't have either a Target attribute or a Target child block.", "<XPOPublication><Publication Name=\"P\" SourceConnectionString=\"S\" /></XPOPublication>")]
+		[InlineData(typeof(ConfigFileFormatException), "The publication 'P' doesn't have any content in its Target child block.", "<XPOPublication><Publication Name=\"P\" SourceConnectionString=\"S\"><Target /></Publication></XPOPublication>")]
+		[InlineData(typeof(ArgumentException), "No registered target creator for target URI: ftp://host/X", "<XPOPublication><Publication Name=\"P\" SourceConnectionString=\"S\" Target=\"ftp://host/X\" /></XPOPublication>")]
+		[InlineData(typeof(TypeInstantiationException), "The type 'XPOPublication.NoSuchTarget, XPOPublication' can't be resolved.", Root + "<Publication Name=\"P\" SourceConnectionString=\"S\"><Target><x:NoSuchTarget /></Target></Publication></XPOPublication>")]
+		[InlineData(typeof(TypeInstantiationException), "A property named 'NoSuchProperty' can't be found on the type 'RemotingTarget'.", "<XPOPublication><Publication Name=\"P\" SourceConnectionString=\"S\"><Target><XPOPublication.RemotingTarget><NoSuchProperty>1</NoSuchProperty></XPOPublication.RemotingTarget></Target></Publication></XPOPublication>")]
+		public void ConfigErrorsSayWhatIsWrong(Type exceptionType, string message, string xml) {
+			Exception exception = Record.Exception(() => Load(xml));
+			Assert.IsType(exceptionType, exception);
+			Assert.Equal(message, exception.Message);
+		}
 	}
 }
