@@ -104,5 +104,35 @@ namespace XPOPublication.Tests {
 			Assert.IsType(exceptionType, exception);
 			Assert.Equal(message, exception.Message);
 		}
+
+		[Fact]
+		public void CacheRootNamesTheTablesChangedSinceTheCookie() {
+			int port = FreePort();
+			string uri = "tcp://localhost:" + port + "/Cache";
+			PublicationManager manager = Load(Config("><Target><x:RemotingTarget><ServiceName>Cache</ServiceName><Channels><x:TCPTargetChannel><Port>{0}</Port></x:TCPTargetChannel></Channels>"
+				+ "<RemotableClassCreation><x:CacheRootRemotableClassCreation /></RemotableClassCreation></x:RemotingTarget></Target>", port, "Cache"));
+			manager.Publish();
+			try {
+				ICacheToCacheCommunicationCore cache = (ICacheToCacheCommunicationCore)Activator.GetObject(typeof(ICacheToCacheCommunicationCore), uri);
+				DataCacheCookie cookie = cache.UpdateSchema(null, new[] { new DBTable("Orders"), new DBTable("Customers") }, false).Cookie;
+				RoundTrip(uri, "Orders");
+				DataCacheResult result = cache.ProcessCookie(cookie);
+				Assert.Equal(new[] { "Orders" }, result.UpdatedTableNames);
+				Assert.Empty(cache.ProcessCookie(result.Cookie).UpdatedTableNames);
+			} finally {
+				manager.UnPublish();
+			}
+		}
+
+		[Fact]
+		public void FileLoggerLinkLogsEachCallAndClosesOnUnPublish() {
+			int port = FreePort();
+			string log = Path.GetTempFileName();
+			PublicationManager manager = Load(Config("Target=\"tcp://localhost:{0}/Logged\"><Links><x:FileLoggerLink><ChainPosition>1</ChainPosition><FileName>" + log + "</FileName></x:FileLoggerLink></Links>", port, "Logged"));
+			manager.Publish();
+			RoundTrip("tcp://localhost:" + port + "/Logged", "Orders");
+			manager.UnPublish();
+			Assert.Equal(new[] { "UpdateSchema Orders", "ModifyData Orders", "SelectData Orders" }, File.ReadAllLines(log));
+		}
 	}
 }
