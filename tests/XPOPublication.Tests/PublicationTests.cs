@@ -17,15 +17,15 @@ namespace XPOPublication.Tests {
 		static PublicationTests() { ServicePointManager.DefaultConnectionLimit = 100; }
 		const string Root = "<XPOPublication xmlns:x=\"clr-namespace:XPOPublication;assembly=XPOPublication\">";
 		// A publication of the source {1} whose target, from the rest of its opening tag on, is given; {0} is a free port.
-		public static string Config(string target, int port, string source) {
+		internal static string Config(string target, int port, string source) {
 			return string.Format(Root + "<Publication Name=\"P\" SourceConnectionString=\"{1}\" SourceAutoCreateOption=\"CreateSchema\" " + target + "</Publication></XPOPublication>", port, source);
 		}
-		public static PublicationManager Load(string xml) {
+		internal static PublicationManager Load(string xml) {
 			string fileName = Path.GetTempFileName();
 			File.WriteAllText(fileName, xml);
 			return PublicationManager.FromXml(fileName);
 		}
-		public static int FreePort() {
+		internal static int FreePort() {
 			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
 			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -33,7 +33,7 @@ namespace XPOPublication.Tests {
 			return port;
 		}
 		// As a client: creates the table, inserts a row and reads it back through the published store.
-		public static void RoundTrip(string uri, string table) {
+		internal static void RoundTrip(string uri, string table) {
 			IDataStore client = (IDataStore)Activator.GetObject(typeof(IDataStore), uri);
 			Assert.Equal(UpdateSchemaResult.SchemaExists, client.UpdateSchema(false, new DBTable(table)));
 			client.ModifyData(new ModificationStatement(table, new object[] { 1, "one" }));
