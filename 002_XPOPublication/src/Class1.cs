@@ -133,7 +133,7 @@ namespace XPOPublication {
             Match m=uriRegex.Match(targetURI);
             if(m.Success) {
                 RemotingTarget target=new RemotingTarget();
-                switch(m.Groups["protocol"].Value) {
+                switch(m.Groups["protocol"].Value.ToLowerInvariant()) {
                     case "http":
                         target.Channels.Add(new HTTPTargetChannel(Int32.Parse(m.Groups["port"].Value),false));
                         break;
