@@ -316,7 +316,12 @@ namespace XPOPublication {
             if(TraceSwitch.TraceVerbose)
                 Trace.TraceInformation("Chain source is of type "+source.GetType().Name);
             publishedChain=BuildChain(source);
-            Target.Publish(publishedChain);
+            try {
+                Target.Publish(publishedChain);
+            } catch {
+                DissolveChain(publishedChain);
+                throw;
+            }
             isPublished=true;
             Trace.Unindent();
             Trace.TraceInformation("Finishing publication of '"+Name+"'.");
